@@ -1,0 +1,9 @@
+namespace TerminalService
+{
+    class MyLoger
+    {
+        public static void WriteEntry(string function, string desc)
+        {
+        }
+    }
+}
