@@ -1,9 +1,0 @@
-namespace TerminalService
-{
-    class MyLoger
-    {
-        public static void WriteEntry(string function, string desc)
-        {
-        }
-    }
-}
