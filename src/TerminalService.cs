@@ -54,7 +54,7 @@ namespace TerminalService
                         try
                         {
                             byte[] data = udpReceiver.Receive(ref endPoint);
-                            MyLoger.WriteEntry("TerminalInquireHandler.receiverInquire", "received UDP data:"+data.ToString());
+                            MyLoger.WriteEntry("TerminalInquireHandler.receiverInquire", "received UDP data:" + Encoding.Default.GetString(data));
                             sendHostInfos(data);
                         }
                         catch (Exception e2)
