@@ -165,6 +165,7 @@ namespace TerminalService
                 System.Threading.Thread.Sleep(5000);
                 listenAndSendIpThread.Abort();
             }
+            TerminalInquireHandler.stop();
             if (listenAndSendIpThread != null) EventLog.WriteEntry("TerminalService.OnStop", DateTime.Now.ToLongTimeString() + " - OnStop Worker thread state = " + listenAndSendIpThread.ThreadState.ToString());
         }
 
