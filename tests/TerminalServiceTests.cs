@@ -34,12 +34,7 @@ namespace TerminalService.Tests
             try
             {
                 // The worker starts the UDP listener 10 s after the service starts.
-                DateTime deadline = DateTime.Now.AddSeconds(40);
-                while (!(File.Exists(log) && File.ReadAllText(log).Contains("Thread starting.")))
-                {
-                    Assert.True(DateTime.Now < deadline, "the UDP listener did not start");
-                    Thread.Sleep(200);
-                }
+                Assert.True(WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Thread starting."), 40), "the UDP listener did not start");
                 string answer = Ask(listener, "127.0.0.1", 10);
                 Assert.Matches("^" + Regex.Escape(Environment.MachineName) + @"\(\d+\.\d+\.\d+\.\d+\)$", answer);
                 Assert.Null(Ask(listener, "not-an-ip", 3));
@@ -87,20 +82,29 @@ namespace TerminalService.Tests
                 byte[] data = Encoding.ASCII.GetBytes(inquiry);
                 sender.Send(data, data.Length, "127.0.0.1", 8038);
             }
-            DateTime deadline = DateTime.Now.AddSeconds(seconds);
-            while (!listener.Pending())
+            if (!WaitFor(listener.Pending, seconds))
             {
-                if (DateTime.Now > deadline)
-                {
-                    return null;
-                }
-                Thread.Sleep(100);
+                return null;
             }
             using (TcpClient client = listener.AcceptTcpClient())
             using (StreamReader reader = new StreamReader(client.GetStream()))
             {
                 return reader.ReadToEnd();
             }
+        }
+
+        private static bool WaitFor(Func<bool> condition, int seconds)
+        {
+            DateTime deadline = DateTime.Now.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.Now > deadline)
+                {
+                    return false;
+                }
+                Thread.Sleep(100);
+            }
+            return true;
         }
     }
 }
