@@ -94,10 +94,13 @@ namespace TerminalService
                 }
                 writer.Close();
                 stream.Close();
-                tcpSender.Close();
             }
             catch (Exception e2) {
                 MyLoger.WriteEntry("TerminalInquireHandler.sendHostInfos", e2.ToString());
+            }
+            finally
+            {
+                tcpSender.Close();
             }
         }
 
